@@ -29,10 +29,10 @@ namespace Yktk3Launcher {
         public string CardsDir { get { return Path.Combine(Dir, "memcards"); } }
         public string Exe { get { return Path.Combine(Dir, Game.Exe); } }
 
-        public string Config(string section, string key, string fallback) { return new IniFile(ConfigPath).Get(section, key, fallback); }
+        public string Config(string section, string key, string fallback = "") { return new IniFile(ConfigPath).Get(section, key, fallback); }
         public void SetConfig(string section, string key, string value) { var f = new IniFile(ConfigPath); f.Set(section, key, value); f.Save(); }
 
-        public string State(string key, string fallback) { return new IniFile(StatePath).Get("Launcher", key, fallback); }
+        public string State(string key, string fallback = "") { return new IniFile(StatePath).Get("Launcher", key, fallback); }
         public void SetState(string key, string value) { var f = new IniFile(StatePath); f.Set("Launcher", key, value); f.Save(); }
 
         /// <summary>

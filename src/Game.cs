@@ -46,6 +46,25 @@ namespace Yktk3Launcher {
         }
     }
 
+    /// <summary>게임이 정한 기본 설정 — 새 임시 폴더에 게임이 기본값을 쓰게 해서 읽는다.</summary>
+    public static class Defaults {
+        /// <summary>
+        /// The game's own controls.ini. When the game wrote nothing the IniFile is empty, and
+        /// ControlsFile.Reset then leaves the section alone.
+        /// </summary>
+        public static IniFile Controls(Launcher launcher) {
+            string dir = Path.Combine(Path.GetTempPath(), "yktk3-defaults-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try {
+                Game.WriteDefaultSettings(launcher.Dir, dir);
+                // IniFile reads the whole file here, so the folder can go right after.
+                return new IniFile(Path.Combine(dir, "controls.ini"));
+            } finally {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
     /// <summary>게임이 끝난 뒤의 결과.</summary>
     public class RunResult {
         public int ExitCode;

@@ -227,7 +227,7 @@ namespace Yktk3Launcher
             return grid;
         }
 
-        public static string FolderDialog(string description, string start)
+        public static string FolderDialog(string description, string start = null)
         {
             using (var dialog = new WFormsFolderDialog
             {

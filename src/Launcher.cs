@@ -70,6 +70,9 @@ public class GameRunner {
         p.OutputDataReceived += handler;
         p.ErrorDataReceived += handler;
         p.Exited += delegate { OnExited(p, writer); };
+        // Set before Start, because a game that exits at once can reach OnExited before Start returns.
+        started = DateTime.Now;
+        safeMode = safe;
         try { p.Start(); }
         catch (Exception ex) {
             // Nothing else holds the writer yet, so it is closed here to release the log file.
@@ -80,12 +83,11 @@ public class GameRunner {
         p.BeginErrorReadLine();
         process = p;
         log = writer;
-        started = DateTime.Now;
-        safeMode = safe;
         // The periodic flush keeps the log readable on disk while the game runs, because the
-        // writer buffers.
+        // writer buffers. A tick that comes after OnExited disposed the writer (BaseStream is then
+        // null) flushes nothing.
         flush = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        flush.Tick += delegate { lock (writer) writer.Flush(); };
+        flush.Tick += delegate { lock (writer) if (writer.BaseStream != null) writer.Flush(); };
         flush.Start();
         return null;
     }

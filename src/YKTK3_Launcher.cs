@@ -65,8 +65,10 @@ public class HomePage : PageBase {
         BitmapImage img = new BitmapImage();
         img.BeginInit();
         // OnLoad reads the whole file during EndInit, so the file is not held open. That lets
-        // PickCover overwrite the same launcher-cover file later.
+        // PickCover overwrite the same launcher-cover file later. IgnoreImageCache makes a new
+        // cover written under the same name show instead of the cached old one.
         img.CacheOption = BitmapCacheOption.OnLoad;
+        img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
         img.UriSource = new Uri(cover);
         img.EndInit();
         hero.Children.Add(new Border() {
@@ -269,7 +271,7 @@ public class HomePage : PageBase {
       // Only an exit code of exactly "0" counts as a clean run. A null code means the log has no
       // recorded exit and is shown as having no record, not as an error.
       bool clean = note.ExitCode == "0";
-      body.Children.Add(Line("최근 실행", note.ExitCode == null ? "기록 없음" : (clean ? "정상 종료" : "오류로 끝남 (코드 " + note.ExitCode + ")"), clean ? null : Ui.Brush("Bad")));
+      body.Children.Add(Line("최근 실행", note.ExitCode == null ? "기록 없음" : (clean ? "정상 종료" : "오류로 끝남 (코드 " + note.ExitCode + ")"), clean || note.ExitCode == null ? null : Ui.Brush("Bad")));
       // The log button appears only for runs that actually recorded a non-zero exit code.
       if (!clean && note.ExitCode != null) body.Children.Add(Ui.Button("로그 보기", delegate { Window.Navigate("logs"); }, null, "\uE8A5", new Thickness(0, 6, 0, 0)));
     }

@@ -1,14 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using WPathBox = System.Windows.Controls.TextBox;
-using WPanel = System.Windows.Controls.Panel;
-using WCursors = System.Windows.Input.Cursors;
-using WTimer = System.Windows.Threading.DispatcherTimer;
-using WHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WTextAlignment = System.Windows.TextAlignment;
-using WFormsFolderDialog = System.Windows.Forms.FolderBrowserDialog;
-using WFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace Yktk3Launcher
 {

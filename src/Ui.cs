@@ -6,14 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using WPathBox = System.Windows.Controls.TextBox;
-using WPanel = System.Windows.Controls.Panel;
-using WCursors = System.Windows.Input.Cursors;
-using WTimer = System.Windows.Threading.DispatcherTimer;
-using WHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WTextAlignment = System.Windows.TextAlignment;
-using WFormsFolderDialog = System.Windows.Forms.FolderBrowserDialog;
-using WFormsDialogResult = System.Windows.Forms.DialogResult;
+using System.Windows.Threading;
 
 namespace Yktk3Launcher
 {
@@ -164,7 +157,7 @@ namespace Yktk3Launcher
                 VerticalAlignment = VerticalAlignment.Center };
 
             // DispatcherTimer ticks on the UI thread, so changed runs there too.
-            var save = new WTimer { Interval = TimeSpan.FromMilliseconds(400) };
+            var save = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
             // Stopping first makes one pause write exactly once.
             save.Tick += delegate { save.Stop(); changed(slider.Value); };
             // Value is set in the initializer before this handler exists, so building the slider
@@ -210,7 +203,7 @@ namespace Yktk3Launcher
             row.Children.Add(new TextBlock { Text = text, FontSize = 12,
                 Foreground = Brush("Text"), VerticalAlignment = VerticalAlignment.Center });
             return new Border { Style = Style("Chip"), Child = row,
-                HorizontalAlignment = WHorizontalAlignment.Left };
+                HorizontalAlignment = HorizontalAlignment.Left };
         }
 
         public static StackPanel Row(params UIElement[] children)
@@ -229,7 +222,7 @@ namespace Yktk3Launcher
 
         public static string FolderDialog(string description, string start = null)
         {
-            using (var dialog = new WFormsFolderDialog
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog
             {
                 Description = description, ShowNewFolderButton = true
             })
@@ -238,7 +231,7 @@ namespace Yktk3Launcher
                 if (!string.IsNullOrEmpty(start) && Directory.Exists(start))
                     dialog.SelectedPath = start;
                 // Null means the user cancelled.
-                return dialog.ShowDialog() == WFormsDialogResult.OK
+                return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK
                     ? dialog.SelectedPath : null;
             }
         }

@@ -52,7 +52,7 @@ namespace Yktk3Launcher {
         public static List<string> EnabledNames(Launcher launcher) {
             // An empty setting gives an empty list, and blank entries between semicolons are
             // dropped.
-            return Enumerable.Select(launcher.Config("Mods", "Enabled", "").Split(';'), n => n.Trim())
+            return launcher.Config("Mods", "Enabled", "").Split(';').Select(n => n.Trim())
                 .Where(n => n.Length > 0).ToList();
         }
         public static void SetEnabled(Launcher launcher, IEnumerable<string> names) {

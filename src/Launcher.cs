@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -199,8 +200,7 @@ public class Diagnosis {
     static string LastError(string text, string fallback) {
         // Last trimmed line mentioning error/fatal/fail, skipping the launcher's own "#" lines;
         // null falls back to the given text.
-        string line = System.Linq.Enumerable.LastOrDefault(
-            System.Linq.Enumerable.Select(text.Split('\n'), l => l.Trim()),
+        string line = text.Split('\n').Select(l => l.Trim()).LastOrDefault(
             l => Regex.IsMatch(l, "error|fatal|fail", RegexOptions.IgnoreCase) && !l.StartsWith("#"));
         return line ?? fallback;
     }
@@ -220,7 +220,7 @@ public static class Logs {
         var result = new List<LogInfo>();
         if (!Directory.Exists(dir)) return result;
         // Newest first, by file name rather than timestamp.
-        foreach (string file in System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "yktk3-*.log"), f => f, StringComparer.Ordinal)) {
+        foreach (string file in Directory.GetFiles(dir, "yktk3-*.log").OrderByDescending(f => f, StringComparer.Ordinal)) {
             // The file creation time is only a fallback when the header cannot be parsed.
             var info = new LogInfo { Path = file, Started = File.GetCreationTime(file) };
             try {
@@ -264,14 +264,14 @@ public static class Logs {
                 // Skip the first line when reading began mid-file, since it is likely a partial
                 // line; otherwise keep the last lines. Example: 300 lines split, lines=4 gives
                 // lines 296..299.
-                return string.Join("\n", System.Linq.Enumerable.Skip(all, Math.Max(start > 0 ? 1 : 0, all.Length - lines)));
+                return string.Join("\n", all.Skip(Math.Max(start > 0 ? 1 : 0, all.Length - lines)));
             }
         } catch (Exception) { return ""; }
     }
 
     public static void Trim(string dir, int keep) {
         // Keeps the newest `keep` logs by name; files that are locked or in use are left in place.
-        foreach (string f in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "yktk3-*.log"), x => x, StringComparer.Ordinal), keep)) {
+        foreach (string f in Directory.GetFiles(dir, "yktk3-*.log").OrderByDescending(x => x, StringComparer.Ordinal).Skip(keep)) {
             try { File.Delete(f); } catch (Exception) { }
         }
     }
@@ -297,7 +297,7 @@ public static class CardStore {
         // Missing, unparsable or below-1 settings fall back to keeping 10.
         int keep; if (!int.TryParse(launcher.State("BackupsToKeep", "10"), out keep) || keep < 1) keep = 10;
         // Unlike log trimming, a delete failure here throws to the caller.
-        foreach (string f in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "Mcd001-*.ps2"), x => x, StringComparer.Ordinal), keep)) File.Delete(f);
+        foreach (string f in Directory.GetFiles(dir, "Mcd001-*.ps2").OrderByDescending(x => x, StringComparer.Ordinal).Skip(keep)) File.Delete(f);
         return dest;
     }
 }

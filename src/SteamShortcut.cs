@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 
@@ -168,7 +169,7 @@ namespace Yktk3Launcher
             {
                 string user = Path.GetFileName(dir);
                 // Only purely numeric account folders are taken, and folder "0" is skipped.
-                if (System.Linq.Enumerable.Any(user, c => !char.IsDigit(c)) || user == "0") continue;
+                if (user.Any(c => !char.IsDigit(c)) || user == "0") continue;
                 string config = Path.Combine(dir, "config");
                 Directory.CreateDirectory(config);
                 string vdf = Path.Combine(config, "shortcuts.vdf");

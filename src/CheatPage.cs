@@ -44,8 +44,6 @@ namespace Yktk3Launcher
             state.enabled = new HashSet<string>(Cheats.EnabledNames(Launcher), StringComparer.OrdinalIgnoreCase);
             state.functionList = new StackPanel();
             state.list = new StackPanel();
-            state.makeRow = null;
-            state.fill = null;
             state.fill = state.RefreshLists;
             state.makeRow = state.CreateRow;
             state.fill();
@@ -82,7 +80,7 @@ namespace Yktk3Launcher
             if (missing > 0)
             {
                 RebuildHandler rebuild = new RebuildHandler();
-                rebuild.Page = state;
+                rebuild.Owner = state;
                 rebuild.root = Updater.RepoRoot(Launcher.Dir);
                 var warn = Ui.Card(null,
                     Ui.Text("코드 치트 " + missing + "개가 아직 빌드에 들어 있지 않습니다", "H2"),
@@ -168,7 +166,7 @@ namespace Yktk3Launcher
             {
                 Func<int, string> planName = null;
                 PlanLabels labels = new PlanLabels();
-                labels.Page = this;
+                labels.Owner = this;
                 labels.title = title;
                 CheatRowContext rowContext = new CheatRowContext();
                 rowContext.Labels = labels;
@@ -189,7 +187,7 @@ namespace Yktk3Launcher
                     : Ui.Chip("\uE7BA", "코드 · 다시 빌드 필요", Ui.Brush("Warn"));
                 kind.Margin = new Thickness(10, 0, 0, 0);
                 kind.Padding = new Thickness(8, 1, 8, 1);
-                text.Children.Add(Ui.Row(new UIElement[] { name, kind }));
+                text.Children.Add(Ui.Row(name, kind));
                 if (caption.Length > 0) { text.Children.Add(Ui.Text(caption, "Caption")); }
                 foreach (CheatParam param in parameters.Where(rowContext.MatchesParam))
                 {
@@ -211,9 +209,8 @@ namespace Yktk3Launcher
                         editor.ParamContext = paramContext;
                         editor.CheatContext = rowContext;
                         editor.Labels = labels;
-                        editor.Page = this;
+                        editor.Owner = this;
                         editor.panel = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
-                        editor.draw = null;
                         editor.readPlans = paramContext.ReadPlans;
                         editor.save = editor.SavePlans;
                         editor.draw = editor.Draw;
@@ -238,10 +235,10 @@ namespace Yktk3Launcher
                         combo.Param = paramContext;
                         combo.Cheat = rowContext;
                         combo.Labels = labels;
-                        combo.Page = this;
+                        combo.Owner = this;
                         combo.box = new ComboBox { Width = 260 };
                         for (int i = 0; i < items.Length; i++) { combo.box.Items.Add(i + "  " + items[i]); }
-                        combo.box.SelectedIndex = (int)Math.Max(0L, Math.Min(current, (long)(items.Length - 1)));
+                        combo.box.SelectedIndex = (int)Math.Max(0L, Math.Min(current, items.Length - 1));
                         box = combo.box;
                         paramContext.read = combo.ReadSelectedIndex;
                     }
@@ -251,15 +248,15 @@ namespace Yktk3Launcher
                         textEditor.Param = paramContext;
                         textEditor.Cheat = rowContext;
                         textEditor.Labels = labels;
-                        textEditor.Page = this;
+                        textEditor.Owner = this;
                         textEditor.box = new TextBox { Width = 120, Text = current.ToString() };
                         box = textEditor.box;
                         paramContext.read = textEditor.ReadText;
                     }
-                    var apply = Ui.Button("적용", paramContext.Apply, null, "", default(Thickness?));
+                    var apply = Ui.Button("적용", paramContext.Apply, null, "");
                     apply.Padding = new Thickness(10, 3, 10, 3);
                     apply.Margin = new Thickness(8, 0, 0, 0);
-                    var line = Ui.Row(new UIElement[] { tlabel, box, apply }); line.Margin = new Thickness(0, 6, 0, 0);
+                    var line = Ui.Row(tlabel, box, apply); line.Margin = new Thickness(0, 6, 0, 0);
                     text.Children.Add(line);
                 }
                 if (parameters.Any(rowContext.MatchesLockableParam))
@@ -267,7 +264,7 @@ namespace Yktk3Launcher
                     LockOption lockOption = new LockOption();
                     lockOption.Cheat = rowContext;
                     lockOption.Labels = labels;
-                    lockOption.Page = this;
+                    lockOption.Owner = this;
                     lockOption.lockKey = rowContext.Cheat.Name + "|lock";
                     lockOption.hold = new CheckBox { Content = "고정 (매 프레임 다시 씀; 끄면 켤 때·바꿀 때 한 번만)", IsChecked = Page.Launcher.Config("CheatValues", lockOption.lockKey, "1") != "0", Margin = new Thickness(0, 6, 0, 0) };
                     lockOption.hold.Click += lockOption.ToggleLock;
@@ -275,7 +272,7 @@ namespace Yktk3Launcher
                 }
                 Grid.SetColumn(text, 1);
                 row.Children.Add(text);
-                var trash = Ui.Button("휴지통으로", rowContext.DeleteWithConfirm, null, "\uE74D", default(Thickness?));
+                var trash = Ui.Button("휴지통으로", rowContext.DeleteWithConfirm, null, "\uE74D");
                 trash.Padding = new Thickness(10, 5, 10, 5);
                 trash.Opacity = 0.8;
                 Grid.SetColumn(trash, 2);
@@ -301,15 +298,15 @@ namespace Yktk3Launcher
 
             internal sealed class PlanLabels
             {
-                public CheatPageState Page;
+                public CheatPageState Owner;
                 public string title;
 
                 // 기획 번호 → 보이는 이름(한국어·원본 메모가 따로 있으면 붙인다)
                 public string PlanLabel(int n)
                 {
-                    string en = n >= 0 && n < Page.planNames.Length ? Page.planNames[n] : "";
+                    string en = n >= 0 && n < Owner.planNames.Length ? Owner.planNames[n] : "";
                     string[] ko;
-                    if (Page.planKorean.TryGetValue(n, out ko))
+                    if (Owner.planKorean.TryGetValue(n, out ko))
                     {
                         return n + "  " + ko[0] + (en.Length > 0 ? " (" + en + ")" : "") + (ko[1].Length > 0 ? " · " + ko[1] : "");
                     }
@@ -421,7 +418,7 @@ namespace Yktk3Launcher
                 public ParamContext ParamContext;
                 public CheatRowContext CheatContext;
                 public PlanLabels Labels;
-                public CheatPageState Page;
+                public CheatPageState Owner;
                 public StackPanel panel;
                 public Action draw;
                 public Func<List<int>> readPlans;
@@ -430,8 +427,8 @@ namespace Yktk3Launcher
                 public void SavePlans(List<int> plans)
                 {
                     if (plans.Count == 0) { return; }
-                    Page.Page.Launcher.SetConfig("CheatValues", ParamContext.key, string.Join(",", plans.Select(n => (2816 + n).ToString())));
-                    Page.Page.Window.Toast(Labels.title + " · 기획 " + plans.Count + "개" + (Game.IsRunning ? " (게임에 바로 적용)" : ""));
+                    Owner.Page.Launcher.SetConfig("CheatValues", ParamContext.key, string.Join(",", plans.Select(n => (2816 + n).ToString())));
+                    Owner.Page.Window.Toast(Labels.title + " · 기획 " + plans.Count + "개" + (Game.IsRunning ? " (게임에 바로 적용)" : ""));
                     draw();
                 }
 
@@ -446,18 +443,18 @@ namespace Yktk3Launcher
                         var up = Ui.Button("위로", delegate
                         {
                             List<int> x = readPlans(); int y = x[index]; x[index] = x[index - 1]; x[index - 1] = y; save(x);
-                        }, null, "", default(Thickness?)); up.Padding = new Thickness(8, 1, 8, 1); up.IsEnabled = index > 0;
+                        }, null, ""); up.Padding = new Thickness(8, 1, 8, 1); up.IsEnabled = index > 0;
                         var remove = Ui.Button("빼기", delegate
                         {
                             List<int> x = readPlans(); x.RemoveAt(index); save(x);
-                        }, null, "", default(Thickness?)); remove.Padding = new Thickness(8, 1, 8, 1); remove.IsEnabled = plans.Count > 1;
+                        }, null, ""); remove.Padding = new Thickness(8, 1, 8, 1); remove.IsEnabled = plans.Count > 1;
                         var label = Ui.Text(ParamContext.planName(plans[i]), "Body"); label.VerticalAlignment = VerticalAlignment.Center; label.Margin = new Thickness(8, 0, 0, 0);
-                        var row = Ui.Row(new UIElement[] { up, remove, label }); row.Margin = new Thickness(0, 2, 0, 0);
+                        var row = Ui.Row(up, remove, label); row.Margin = new Thickness(0, 2, 0, 0);
                         panel.Children.Add(row);
                     }
                     var pick = new ComboBox { Width = 300 };
                     pick.Items.Add("+ 추가할 기획 고르기");
-                    int count = Page.planCount > 0 ? Page.planCount : 157;
+                    int count = Owner.planCount > 0 ? Owner.planCount : 157;
                     for (int n = 0; n < count; n++) { pick.Items.Add(ParamContext.planName(n)); }
                     pick.SelectedIndex = 0;
                     pick.SelectionChanged += delegate
@@ -472,11 +469,11 @@ namespace Yktk3Launcher
                     var reset = Ui.Button("기본 목록", delegate
                     {
                         save(ParamContext.param.DefaultText.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).Select<string, int>(int.Parse).ToList());
-                    }, null, "", default(Thickness?)); reset.Padding = new Thickness(10, 3, 10, 3); reset.Margin = new Thickness(8, 0, 0, 0);
-                    var bottom = Ui.Row(new UIElement[] { pick, reset });
+                    }, null, ""); reset.Padding = new Thickness(10, 3, 10, 3); reset.Margin = new Thickness(8, 0, 0, 0);
+                    var bottom = Ui.Row(pick, reset);
                     bottom.Margin = new Thickness(0, 6, 0, 0);
                     panel.Children.Add(bottom);
-                    if (Page.planCount == 0) { panel.Children.Add(Ui.Text("기획 이름은 게임을 한 번 실행해 운영 화면에 들어가면 나옵니다 (그 전에는 번호만).", "Caption")); }
+                    if (Owner.planCount == 0) { panel.Children.Add(Ui.Text("기획 이름은 게임을 한 번 실행해 운영 화면에 들어가면 나옵니다 (그 전에는 번호만).", "Caption")); }
                 }
             }
 
@@ -485,7 +482,7 @@ namespace Yktk3Launcher
                 public ParamContext Param;
                 public CheatRowContext Cheat;
                 public PlanLabels Labels;
-                public CheatPageState Page;
+                public CheatPageState Owner;
                 public ComboBox box;
 
                 public string ReadSelectedIndex()
@@ -499,7 +496,7 @@ namespace Yktk3Launcher
                 public ParamContext Param;
                 public CheatRowContext Cheat;
                 public PlanLabels Labels;
-                public CheatPageState Page;
+                public CheatPageState Owner;
                 public TextBox box;
 
                 public string ReadText()
@@ -512,39 +509,37 @@ namespace Yktk3Launcher
             {
                 public CheatRowContext Cheat;
                 public PlanLabels Labels;
-                public CheatPageState Page;
+                public CheatPageState Owner;
                 public string lockKey;
                 public CheckBox hold;
 
                 public void ToggleLock(object sender, RoutedEventArgs e)
                 {
-                    Launcher launcher = Page.Page.Launcher;
-                    bool? isChecked = hold.IsChecked;
-                    launcher.SetConfig("CheatValues", lockKey, isChecked == true ? "1" : "0");
+                    Owner.Page.Launcher.SetConfig("CheatValues", lockKey, hold.IsChecked == true ? "1" : "0");
                 }
             }
         }
 
         private sealed class RebuildHandler
         {
-            public CheatPageState Page;
+            public CheatPageState Owner;
             public string root;
 
             public void RebuildPrompt()
             {
-                Page.Page.Window.Confirm("다시 빌드", "런처를 닫고, 명령 창에서 치트를 포함해 게임 코드를 다시 만들고 빌드합니다(바뀐 부분만, 몇 분). 끝나면 런처가 다시 열립니다.", "빌드", RunBuild);
+                Owner.Page.Window.Confirm("다시 빌드", "런처를 닫고, 명령 창에서 치트를 포함해 게임 코드를 다시 만들고 빌드합니다(바뀐 부분만, 몇 분). 끝나면 런처가 다시 열립니다.", "빌드", RunBuild);
             }
 
             public void RunBuild()
             {
                 try
                 {
-                    Updater.Install(Page.Page.Launcher, root, false);
+                    Updater.Install(Owner.Page.Launcher, root, false);
                     System.Windows.Application.Current.Shutdown();
                 }
                 catch (Exception e)
                 {
-                    Page.Page.Window.Error("빌드를 시작하지 못했습니다", e);
+                    Owner.Page.Window.Error("빌드를 시작하지 못했습니다", e);
                 }
             }
         }

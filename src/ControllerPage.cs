@@ -241,12 +241,12 @@ namespace Yktk3Launcher {
                 Button padCell = Cell("\uE7FC", ControlsFile.Show(pad, pads, slot), delegate { Capture(button, false); });
                 Grid.SetColumn(padCell, 3);
                 row.Children.Add(padCell);
-                Border row2 = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(0, 3, 0, 3), Child = row };
+                Border rowBorder = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(0, 3, 0, 3), Child = row };
                 // Only the pad binding is tracked for highlighting, because keyboard presses are
                 // not polled here.
-                live.Add(new KeyValuePair<Border, string>(row2, pad));
+                live.Add(new KeyValuePair<Border, string>(rowBorder, pad));
                 // With 24 labels this gives 10 rows on the left and 14 on the right.
-                cols[i < 10 ? 0 : 1].Children.Add(row2);
+                cols[i < 10 ? 0 : 1].Children.Add(rowBorder);
             }
             grid.Children.Add(cols[0]);
             Grid.SetColumn(cols[1], 2);

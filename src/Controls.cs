@@ -522,7 +522,7 @@ namespace Yktk3Launcher
             if (key >= Key.A && key <= Key.Z) { return key.ToString(); }
             // Digit keys are named by their digit alone, so D5 becomes "5". Numpad keys take a
             // "Keypad+" prefix, so NumPad5 becomes "Keypad+5".
-            if (key >= Key.D0 && key <= Key.D9) { return ((int)(key - Key.D0)).ToString(); }
+            if (key >= Key.D0 && key <= Key.D9) { return (key - Key.D0).ToString(); }
             if (key >= Key.NumPad0 && key <= Key.NumPad9) { return "Keypad+" + (key - Key.NumPad0); }
             if (key >= Key.F1 && key <= Key.F12) { return "F" + (key - Key.F1 + 1); }
             switch (key)

@@ -133,13 +133,13 @@ public class HomePage : PageBase {
     left.Children.Add(hint);
     hero.Children.Add(left);
 
-    Button cover2 = Ui.Button("표지 이미지", PickCover, null, "\uE8B9", null);
-    cover2.HorizontalAlignment = HorizontalAlignment.Right;
-    cover2.VerticalAlignment = VerticalAlignment.Top;
-    cover2.Margin = new Thickness(0, 16, 16, 0);
-    cover2.Padding = new Thickness(12, 6, 12, 6);
-    cover2.Opacity = 0.85;
-    hero.Children.Add(cover2);
+    Button coverButton = Ui.Button("표지 이미지", PickCover, null, "\uE8B9", null);
+    coverButton.HorizontalAlignment = HorizontalAlignment.Right;
+    coverButton.VerticalAlignment = VerticalAlignment.Top;
+    coverButton.Margin = new Thickness(0, 16, 16, 0);
+    coverButton.Padding = new Thickness(12, 6, 12, 6);
+    coverButton.Opacity = 0.85;
+    hero.Children.Add(coverButton);
     return hero;
   }
 

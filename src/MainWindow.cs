@@ -454,14 +454,14 @@ namespace Yktk3Launcher
 
             // The toast stays fully visible for 2.6 seconds, or 5 seconds when the text is longer
             // than 40 characters, then fades out over 500 ms.
-            var fall = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(500))
+            var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(500))
             {
                 BeginTime = TimeSpan.FromSeconds(text.Length > 40 ? 5 : 2.6)
             };
             // The toast is removed once the fade ends, so stacked toasts do not build up in the
             // panel.
-            fall.Completed += (s, e) => toasts.Children.Remove(toast);
-            toast.BeginAnimation(OpacityProperty, fall);
+            fadeOut.Completed += (s, e) => toasts.Children.Remove(toast);
+            toast.BeginAnimation(OpacityProperty, fadeOut);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Yktk3Launcher
 
         readonly byte[] raw;
         readonly int stride, pagesPerCluster, clustersPerCard, allocOffset, allocEnd, rootCluster;
-        readonly int[] ifc = new int[32];
+        readonly int[] ifc = new int[FatClusters];
         public readonly bool Valid;
 
         class Entry
@@ -384,7 +384,7 @@ namespace Yktk3Launcher
                 {
                     int o = (cluster * PagesPerCluster + page) * 528;
                     Buffer.BlockCopy(clusters[cluster], page * Page, image, o, Page);
-                    for (int part = 0; part < 4; part++) Ecc128(clusters[cluster], page * Page + part * 128, image, o + 512 + part * 3);
+                    for (int part = 0; part < 4; part++) Ecc128(clusters[cluster], page * Page + part * 128, image, o + Page + part * 3);
                 }
             }
             // Free count is what remains before AllocEnd, since allocation only moves forward.

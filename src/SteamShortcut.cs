@@ -199,7 +199,7 @@ namespace Yktk3Launcher
                     new KeyValuePair<string, object>("AppName", AppName),
                     new KeyValuePair<string, object>("Exe", exe),
                     new KeyValuePair<string, object>("StartDir", "\"" + launcher.Dir + "\\\""),
-                    new KeyValuePair<string, object>("icon", Path.Combine(launcher.Dir, "yktk3.exe")),
+                    new KeyValuePair<string, object>("icon", launcher.Exe),
                     new KeyValuePair<string, object>("ShortcutPath", ""),
                     new KeyValuePair<string, object>("LaunchOptions", "--play"),
                     new KeyValuePair<string, object>("IsHidden", 0),

@@ -32,9 +32,9 @@ namespace Yktk3Launcher {
         /// are skipped; a missing table yields an empty list.
         /// </summary>
         public static List<CheatParam> Params(Launcher launcher) {
-            var params_ = new List<CheatParam>();
+            var list = new List<CheatParam>();
             string file = Path.Combine(launcher.ModsDir, "기능별", "값.tsv");
-            if (!File.Exists(file)) return params_;
+            if (!File.Exists(file)) return list;
             foreach (var ln in File.ReadAllLines(file, Encoding.UTF8)) {
                 if (ln.StartsWith("#") || ln.Trim().Length == 0) continue;
                 var p = ln.Split('\t');
@@ -42,12 +42,12 @@ namespace Yktk3Launcher {
                 if (p.Length >= 7 && long.TryParse(p[3], out min) && long.TryParse(p[4], out max)) {
                     // An unparsable default becomes 0, while DefaultText keeps the raw text.
                     if (!long.TryParse(p[5], out def)) def = 0;
-                    params_.Add(new CheatParam{ File = p[0], Address = p[1], Label = p[2], Min = min,
+                    list.Add(new CheatParam{ File = p[0], Address = p[1], Label = p[2], Min = min,
                         Max = max, Default = def, Kind = p[6], DefaultText = p[5], Lockable = p.Length > 7 && p[7] == "1",
                         Options = p.Length > 8 && p[8].Length > 0 ? p[8].Split('|') : new string[0] });
                 }
             }
-            return params_;
+            return list;
         }
         public static List<string> EnabledNames(Launcher launcher) {
             // An empty setting gives an empty list, and blank entries between semicolons are
@@ -66,8 +66,7 @@ namespace Yktk3Launcher {
         private static bool ChangesCode(string path) {
             foreach (var ln in File.ReadLines(path, Encoding.UTF8)) {
                 // Drops any trailing // comment, so commented-out text can't match.
-                string raw = ln.Split(new []{"//"}, StringSplitOptions.None)[0].Trim();
-                string s = raw.TrimStart('\uFEFF');
+                string s = ln.Split(new []{"//"}, StringSplitOptions.None)[0].Trim().TrimStart('\uFEFF');
                 if (!s.StartsWith("patch", StringComparison.OrdinalIgnoreCase) || s.IndexOf('=') < 0) continue;
                 var f = s.Substring(s.IndexOf('=') + 1).Split(',');
                 if (f.Length < 5 || !f[1].Trim().Equals("EE", StringComparison.OrdinalIgnoreCase)) continue;
